@@ -27,7 +27,7 @@ internal static class TestMedia
             config.AppSettings.Settings.Add(key, value);
         }
 
-        config.Save(ConfigurationSaveMode.Modified);
+        config.Save(ConfigurationSaveMode.Full);
         ConfigurationManager.RefreshSection("appSettings");
 
         // Mono's RefreshSection keeps the copy it read, so that copy is dropped and read anew.
