@@ -106,35 +106,7 @@ namespace Encore.MediaController
         /// </summary>
         public MediaControllerStatus EraseLastUsedDevice(string mediaID)
         {
-            MCTransportTypes transport;
-            string medium = this.FindMedium(mediaID, out transport);
-
-            if (medium == null)
-            {
-                return MediaControllerStatus.StatusChippedFatalError;
-            }
-
-            if (transport == MCTransportTypes.SmartCard)
-            {
-                string image = Path.Combine(medium, SMARTCARD_IMAGE_FILENAME);
-
-                if (!File.Exists(image))
-                {
-                    return MediaControllerStatus.StatusChippedFatalError;
-                }
-
-                File.Delete(image);
-                return MediaControllerStatus.StatusSuccess;
-            }
-
-            string[] deviceFolders = Directory.GetDirectories(medium);
-
-            foreach (string deviceFolder in deviceFolders)
-            {
-                Directory.Delete(deviceFolder, true);
-            }
-
-            return deviceFolders.Length > 0 ? MediaControllerStatus.StatusSuccess : MediaControllerStatus.StatusChippedFatalError;
+            return this.ForLastDevice(mediaID, File.Delete, x => Directory.Delete(x, true));
         }
 
         /// <summary>
@@ -142,41 +114,22 @@ namespace Encore.MediaController
         /// </summary>
         public MediaControllerStatus CopyLastDeviceImage(string mediaID, string path)
         {
-            MCTransportTypes transport;
-            string medium = this.FindMedium(mediaID, out transport);
-
-            if (medium == null)
-            {
-                return MediaControllerStatus.StatusChippedFatalError;
-            }
-
-            if (transport == MCTransportTypes.SmartCard)
-            {
-                string image = Path.Combine(medium, SMARTCARD_IMAGE_FILENAME);
-
-                if (!File.Exists(image))
+            return this.ForLastDevice(
+                mediaID,
+                image =>
                 {
-                    return MediaControllerStatus.StatusChippedFatalError;
-                }
-
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-                File.Copy(image, path, true);
-                return MediaControllerStatus.StatusSuccess;
-            }
-
-            string[] deviceFolders = Directory.GetDirectories(medium);
-
-            foreach (string deviceFolder in deviceFolders)
-            {
-                string target = Directory.CreateDirectory(Path.Combine(path, Path.GetFileName(deviceFolder))).FullName;
-
-                foreach (string file in Directory.GetFiles(deviceFolder))
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+                    File.Copy(image, path, true);
+                },
+                deviceFolder =>
                 {
-                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
-                }
-            }
+                    string target = Directory.CreateDirectory(Path.Combine(path, Path.GetFileName(deviceFolder))).FullName;
 
-            return deviceFolders.Length > 0 ? MediaControllerStatus.StatusSuccess : MediaControllerStatus.StatusChippedFatalError;
+                    foreach (string file in Directory.GetFiles(deviceFolder))
+                    {
+                        File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+                    }
+                });
         }
 
         /// <summary>
@@ -270,6 +223,30 @@ namespace Encore.MediaController
             }
 
             return MediaControllerStatus.StatusSuccess;
+        }
+
+        /// <summary>
+        /// Hands on the last device's data: a smart card's image file, or each of a memory card's device folders
+        /// </summary>
+        private MediaControllerStatus ForLastDevice(string mediaID, Action<string> image, Action<string> deviceFolder)
+        {
+            MCTransportTypes transport;
+            string medium = this.FindMedium(mediaID, out transport);
+            string imageFile = medium == null ? null : Path.Combine(medium, SMARTCARD_IMAGE_FILENAME);
+            string[] deviceFolders = medium == null || transport == MCTransportTypes.SmartCard ? new string[0] : Directory.GetDirectories(medium);
+
+            if (imageFile != null && transport == MCTransportTypes.SmartCard && File.Exists(imageFile))
+            {
+                image(imageFile);
+                return MediaControllerStatus.StatusSuccess;
+            }
+
+            foreach (string folder in deviceFolders)
+            {
+                deviceFolder(folder);
+            }
+
+            return deviceFolders.Length > 0 ? MediaControllerStatus.StatusSuccess : MediaControllerStatus.StatusChippedFatalError;
         }
 
         private string FindMedium(string mediaID)
