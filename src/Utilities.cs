@@ -400,19 +400,30 @@ namespace EncoreLite.Infrastructure
         {
             PdfExport pdfExport = new PdfExport();
 
-            // The Dispose calls in the export methods are not in a finally block, so an exception
-            // from Export leaves the exporter undisposed.
-            pdfExport.ImageQuality = ImageQuality.Highest;
-            pdfExport.ImageResolution = 300;
-            pdfExport.Export(report.Document, outputFile);
-            pdfExport.Dispose();
+            try
+            {
+                pdfExport.ImageQuality = ImageQuality.Highest;
+                pdfExport.ImageResolution = 300;
+                pdfExport.Export(report.Document, outputFile);
+            }
+            finally
+            {
+                pdfExport.Dispose();
+            }
         }
 
         public static void SaveReportToExcel(SectionReport report, string outputFile)
         {
             XlsExport excelExport = new XlsExport();
-            excelExport.Export(report.Document, outputFile);
-            excelExport.Dispose();
+
+            try
+            {
+                excelExport.Export(report.Document, outputFile);
+            }
+            finally
+            {
+                excelExport.Dispose();
+            }
         }
 
         public static string GetMachineCurrentLocationThreeLetterISO()
