@@ -300,8 +300,7 @@ namespace EncoreLite.Infrastructure
 
                 double zoneHourOffset = System.TimeZone.CurrentTimeZone.GetUtcOffset(timeReference).TotalHours;
 
-                EncoreTimeZone result = new EncoreTimeZone(0, zoneName, zoneHourOffset);
-                return result;
+                return new EncoreTimeZone(0, zoneName, zoneHourOffset);
             }
         }
 
@@ -316,8 +315,7 @@ namespace EncoreLite.Infrastructure
 
                 // The offset is taken for the current moment, not for the date being converted, so
                 // the result changes when daylight saving starts or ends.
-                double zoneHourOffset = System.TimeZone.CurrentTimeZone.GetUtcOffset(timeReference).TotalHours;
-                return zoneHourOffset;
+                return System.TimeZone.CurrentTimeZone.GetUtcOffset(timeReference).TotalHours;
             }
         }
 
@@ -348,8 +346,7 @@ namespace EncoreLite.Infrastructure
             string nameTemplate = LocalizationFormatUtilities.GetFullNameTemplateLastFirstMiddle();
             // The middle name is always passed as empty; the template still orders last name
             // before first name.
-            string result = LocalizationFormatUtilities.GetFormattedFullName(firstName, String.Empty, lastName, nameTemplate);
-            return result;
+            return LocalizationFormatUtilities.GetFormattedFullName(firstName, String.Empty, lastName, nameTemplate);
         }
 
         /// <summary>
@@ -382,8 +379,7 @@ namespace EncoreLite.Infrastructure
             // before taking the date, so a night that crosses midnight counts as one therapy day.
             // Example: at UTC-5, a raw 03:00 on the 10th becomes 03:00 - 5 - 12 = 10:00 on the
             // 9th, giving therapy day the 9th.
-            DateTime result = rawDateTime.AddHours(TimeZoneOffset - StartOfDayHour).Date;
-            return result;
+            return rawDateTime.AddHours(TimeZoneOffset - StartOfDayHour).Date;
         }
 
         public static DateTime ToRawDateTime(DateTime therapyDate)
@@ -392,8 +388,7 @@ namespace EncoreLite.Infrastructure
             // Example: at UTC-5, the 9th maps to 00:00 + 12 + 5 = 17:00 on the 9th. Both
             // directions use today's offset, so dates on the other side of a daylight saving
             // change are shifted by the difference.
-            DateTime result = therapyDate.Date.AddHours(StartOfDayHour - TimeZoneOffset);
-            return result;
+            return therapyDate.Date.AddHours(StartOfDayHour - TimeZoneOffset);
         }
 
         public static void SaveReportAsPDF(SectionReport report, string outputFile)
