@@ -652,10 +652,8 @@ namespace EncoreLite.Infrastructure
                     {
                         DownloadInfo downloadInfo = TherapyDataConversion.ConvertIDeviceDataFormatToTherapyDeviceData(sc);
                         ptd = downloadInfo.PTD;
-                        {
-                            ptd.ModelNumber = modelNumber;
-                            ptd.SerialNumber = serialNumber;
-                        }
+                        ptd.ModelNumber = modelNumber;
+                        ptd.SerialNumber = serialNumber;
 
                         ValidationResults isValidConc = TherapyDataValidation.ValidateTherapyDeviceData(ptd);
 
@@ -906,10 +904,10 @@ namespace EncoreLite.Infrastructure
                 CustomMessagePacket customMessagePacket = MapMessageSetToCustomMessagePacket(messageSet.Messages.Where(x => x.MessageState == MessageState.Active && x.MessageType == MessageType.Custom).ToList());
                
                 // cast to List so that we dont have to do internal logic with the payload for adding to list
-                List<byte> cbContainer = (List<byte>)cannedMessagePacket.Encode();
+                List<byte> cannedContainer = (List<byte>)cannedMessagePacket.Encode();
                 // This helper returns null when encoding fails. The null is added to the settings
                 // list as is and passed to WriteSettings.
-                Setting messageContainerSetting = GetMediaControllerSettingFromPayloadEB(cbContainer, deviceFeatureInfo, MediaControllerSettingType.PreemptiveMessageStructure, keepMessagesOnMediaAfterDelivery);
+                Setting messageContainerSetting = GetMediaControllerSettingFromPayloadEB(cannedContainer, deviceFeatureInfo, MediaControllerSettingType.PreemptiveMessageStructure, keepMessagesOnMediaAfterDelivery);
                 settings.Add(messageContainerSetting);
 
                 // cast to List so that we dont have to do internal logic with the payload for adding to list
@@ -975,11 +973,9 @@ namespace EncoreLite.Infrastructure
                 cannedMessageList.Add(builtMessage);
             }
 
-            DateTimeFormat timeFormat = DateTimeFormat.AbsoluteCTime;
-
             // The global header records how many messages follow. Because it is built from the
             // finished list, the count always matches what was encoded.
-            GlobalControlSetting globalControlSetting = new GlobalControlSetting(timeFormat, (uint)cannedMessageList.Count);
+            GlobalControlSetting globalControlSetting = new GlobalControlSetting(DateTimeFormat.AbsoluteCTime, (uint)cannedMessageList.Count);
 
             // The erase setting goes into the packet only when factory messages should be cleared.
             // Otherwise the shorter constructor leaves it out.
@@ -1026,9 +1022,7 @@ namespace EncoreLite.Infrastructure
             // The count header is taken from the built list, so it equals the number of messages
             // in the packet.
             NumberOfMessagesSetting numberOfMessagesSetting = new NumberOfMessagesSetting(customMessageList.Count);
-            CustomMessagePacket customMessagePacket = new CustomMessagePacket(numberOfMessagesSetting, customMessageList);
-            
-            return customMessagePacket;
+            return new CustomMessagePacket(numberOfMessagesSetting, customMessageList);
         }
 
         /// <summary>
@@ -1043,13 +1037,13 @@ namespace EncoreLite.Infrastructure
         {
             #region error checking
             int configId = -1;
-            List<byte> paletteBasedByteStream;
+            List<byte> setConfigPacket;
             // An empty or null payload is refused with null instead of being encoded.
             if (messagePayload != null && messagePayload.Count > 0)
             {
                 // The encoder wraps the payload in a UDF set-config packet for the target device
                 // and supplies the config ID that the setting carries.
-                if (!DataEncodeDecode.EncodeMessagesIntoUDFSetConfigPacket(messagePayload, messageType, deviceFeatureInfo, out paletteBasedByteStream, out configId))
+                if (!DataEncodeDecode.EncodeMessagesIntoUDFSetConfigPacket(messagePayload, messageType, deviceFeatureInfo, out setConfigPacket, out configId))
                 {
                     Log.LogError("Unknown error occured while encoding messages in to set config packet, method returned false", MethodBase.GetCurrentMethod().DeclaringType);
                     return null;
@@ -1065,9 +1059,9 @@ namespace EncoreLite.Infrastructure
             Setting setting = new Setting();
             setting.Type = messageType;
 
-            if (paletteBasedByteStream != null)
+            if (setConfigPacket != null)
             {
-                setting.Value = paletteBasedByteStream.ToArray();
+                setting.Value = setConfigPacket.ToArray();
                 // UseOnce is the inverse of keepMessagesOnMediaAfterDelivery. When messages are
                 // not kept, the device uses them once.
                 setting.UseOnce = !keepMessagesOnMediaAfterDelivery;
